@@ -17,6 +17,7 @@ namespace RenbeMex
             _authService = authService;
             MainPage = new AppShell();
 
+#if ANDROID
             // Android-only handler tweak: clears the native underline on Picker, Entry and Editor;
             // controls whose native view is not AppCompatEditText are left unchanged.
             Microsoft.Maui.Handlers.PickerHandler.Mapper.AppendToMapping("RemoveLine", (handler, view) =>
@@ -46,6 +47,7 @@ namespace RenbeMex
                     native.SetBackgroundColor(Android.Graphics.Color.Transparent);
                 }
             });
+#endif
         }
 
         /// <summary>

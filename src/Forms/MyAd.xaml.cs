@@ -302,6 +302,7 @@ namespace RenbeMex.Forms
         public MyAd(IApiService apiService ,IAuthService authService )
         {
             InitializeComponent();
+            KeywordsCollection.ItemTemplate = new DataTemplate(new KeywordItemTemplate(this).LoadDataTemplate);
             _apiService = apiService;
             _authService = authService;
             // Get device ID
@@ -792,6 +793,17 @@ namespace RenbeMex.Forms
             catch (Exception ex)
             {
                 Console.WriteLine($"Error clearing user data: {ex.Message}");
+            }
+        }
+
+        // The keyword template builds each item against this page.
+        private sealed partial class KeywordItemTemplate
+        {
+            private readonly MyAd root;
+
+            internal KeywordItemTemplate(MyAd root)
+            {
+                this.root = root;
             }
         }
     }

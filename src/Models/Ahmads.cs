@@ -1,0 +1,7 @@
+namespace RenbeMex.Models
+{
+    // Returned by a route that no screen calls, so nothing reads its members.
+    public class Ahmads
+    {
+    }
+}
