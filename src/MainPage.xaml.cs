@@ -134,7 +134,7 @@ namespace RenbeMex
                 Console.WriteLine($"MainPage processing deep link: {uri}");
 
                 // Accept the site host with or without www
-                if (uri.Host == "links.example" || uri.Host == "www.links.example")
+                if (uri.Host == "ads.example" || uri.Host == "www.ads.example")
                 {
                     // Try to parse the format /index/1/32 (search text/city ID)
                     var segments = uri.AbsolutePath.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
@@ -345,11 +345,6 @@ namespace RenbeMex
                         adsResponse.commURL,
                         "إعلان تجاري - اضغط على الصورة لزيارة الموقع"
                     );
-                }
-                else
-                {
-                    // إذا لم يكن هناك إعلان، إلغاء الاشتراك
-                    CommercialOverlay.UrlClicked -= OnCommercialUrlClicked;
                 }
 
                 Ads.Clear();

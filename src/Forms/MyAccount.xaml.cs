@@ -48,11 +48,11 @@ namespace RenbeMex.Forms
             // Clear previous messages
             ErrorMessage.IsVisible = false;
             SuccessMessage.IsVisible = false;
-            LoadingOverlay.Show();
             if (!ValidateInputs())
             {
                 return;
             }
+            LoadingOverlay.Show();
 
             try
             {

@@ -423,10 +423,9 @@ namespace RenbeMex.Forms
 
         private async void CountryPicker_SelectedIndexChanged(object sender, EventArgs e)
         {
-            // The setter path already calls LoadCities when SelectedCountry changes, so a picker
-            // change can trigger two loads of the same list.
-            var parentId = ((City)CountryPicker.SelectedItem).CityId;
-            LoadCities(parentId);
+            // The setter loads the cities only when the country changes, so a picker change that
+            // the binding already passed on does not load the same list twice.
+            SelectedCountry = (City)CountryPicker.SelectedItem;
         }
 
         private async Task LoadUserAd()

@@ -128,7 +128,8 @@ public sealed class Phone
 
     // The user's input, as the device's commands give it.
 
-    public void Go(string route) => Ui.Invoke(() => { Shell.GoToAsync(route); });
+    public void Go(string route) => Ui.Invoke(() => Shell.GoToAsync(route).ContinueWith(
+        task => Print($"ERROR {task.Exception!.InnerException!.Message}"), TaskContinuationOptions.OnlyOnFaulted));
 
     public void Link(string uri) => Ui.Invoke(() => App.SendOnAppLinkRequestReceived(new Uri(uri)));
 
