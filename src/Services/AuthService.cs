@@ -5,22 +5,16 @@ using RenbeMex.Helpers;
 namespace RenbeMex.Services;
 
 /// <summary>
-/// The session lives in secure storage through Helper, and the state and its event are shared, so
-/// the instance that AppShell makes and the one the services hold see the same sign-in.
+/// The session key lives in secure storage through Helper, so every instance finds it; each
+/// instance keeps its own IsAuthenticated, read from the key by InitializeAsync.
 /// </summary>
 public class AuthService : IAuthService
 {
-    private static bool _isAuthenticated;
-    private static EventHandler _authenticationStateChanged;
     private readonly IApiService _apiService = new ApiService();
 
-    public bool IsAuthenticated => _isAuthenticated;
+    public bool IsAuthenticated { get; private set; }
 
-    public event EventHandler AuthenticationStateChanged
-    {
-        add => _authenticationStateChanged += value;
-        remove => _authenticationStateChanged -= value;
-    }
+    public event EventHandler AuthenticationStateChanged;
 
     public async Task<bool> LoginAsync(string username, string password)
     {
@@ -60,12 +54,12 @@ public class AuthService : IAuthService
 
     public async Task InitializeAsync()
     {
-        _isAuthenticated = await Helper.IsUserLoggedInAsync();
+        IsAuthenticated = await Helper.IsUserLoggedInAsync();
     }
 
     private void SetAuthenticated(bool isAuthenticated)
     {
-        _isAuthenticated = isAuthenticated;
-        _authenticationStateChanged?.Invoke(this, EventArgs.Empty);
+        IsAuthenticated = isAuthenticated;
+        AuthenticationStateChanged?.Invoke(this, EventArgs.Empty);
     }
 }
