@@ -764,6 +764,8 @@ namespace RenbeMex.Forms
 
                         // Navigate to main page
                         await Shell.Current.GoToAsync("///MainPage");
+                        // The shell keeps its own sign-in state, so its menu is refreshed here.
+                        await ((AppShell)Shell.Current).UpdateAuthState();
 
                     }
                     else

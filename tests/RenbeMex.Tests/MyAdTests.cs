@@ -52,8 +52,7 @@ public class MyAdTests : AppTest
         Wait(() => Phone.Alerts.Any(a => a.StartsWith("تم الحذف")) && Phone.CurrentPage is MainPage);
         Assert.DoesNotContain(user, Backend.Store.Users);
         Assert.DoesNotContain(ad, Backend.Store.Ads);
-        Phone.Go("//MyAd");
-        Wait(() => Phone.Alerts.Contains("تنبيه: يرجى تسجيل الدخول أولاً"));
+        Wait(() => Phone.Flyout().Contains("//LoginPage") && !Phone.Flyout().Contains("//MyAd"));
     }
 
     /// <summary>Opens the page and lets it load the ad before the user acts.</summary>
