@@ -147,12 +147,12 @@ public sealed class Phone
 
     public void Select(int number) => Ui.Invoke(() =>
     {
-        var list = Visible(CurrentPageOnUi).Select(v => v.Element).OfType<CollectionView>().First();
+        var list = Visible(CurrentPage).Select(v => v.Element).OfType<CollectionView>().First();
         list.SelectedItem = Items(list)[number - 1];
     });
 
     public void Scroll(double y) => Ui.Invoke(() =>
-        Visible(CurrentPageOnUi).Select(v => v.Element).OfType<ScrollView>().First().SetScrolledPosition(0, y));
+        Visible(CurrentPage).Select(v => v.Element).OfType<ScrollView>().First().SetScrolledPosition(0, y));
 
     /// <summary>Taps a button, image button, check box or tappable label, by x:Name or text.</summary>
     public void Tap(string nameOrText) => Ui.Invoke(() =>
@@ -181,11 +181,9 @@ public sealed class Phone
         }
     });
 
-    private Page CurrentPageOnUi => Shell.CurrentPage;
-
     private T Find<T>(string nameOrText, Func<T, bool> fits = null) where T : Element
     {
-        var candidates = Visible(CurrentPageOnUi, intoLists: true).Concat(Visible(Shell.FlyoutFooter as Element))
+        var candidates = Visible(CurrentPage, intoLists: true).Concat(Visible(Shell.FlyoutFooter as Element))
             .Where(v => v.Element is T element && (fits == null || fits(element))).ToList();
         return (T)(candidates.FirstOrDefault(v => v.Name == nameOrText).Element
             ?? candidates.FirstOrDefault(v => TextOf(v.Element) == nameOrText).Element
@@ -196,7 +194,7 @@ public sealed class Phone
 
     public string Screen() => Ui.Invoke(() =>
     {
-        var page = CurrentPageOnUi;
+        var page = CurrentPage;
         var lines = new List<string> { $"PAGE {page?.GetType().Name} \"{page?.Title}\"" };
         foreach (var (element, name) in Visible(page))
         {
