@@ -145,11 +145,13 @@ public sealed class Phone
         picker.SelectedIndex = index;
     });
 
-    public void Select(int number) => Ui.Invoke(() =>
+    /// <summary>Selects the numbered item of the page's list, once the list holds it.</summary>
+    public void Select(int number)
     {
-        var list = Visible(CurrentPage).Select(v => v.Element).OfType<CollectionView>().First();
-        list.SelectedItem = Items(list)[number - 1];
-    });
+        CollectionView List() => Visible(CurrentPage).Select(v => v.Element).OfType<CollectionView>().First();
+        WaitFor(() => Items(List()).Count >= number);
+        Ui.Invoke(() => { List().SelectedItem = Items(List())[number - 1]; });
+    }
 
     public void Scroll(double y) => Ui.Invoke(() =>
         Visible(CurrentPage).Select(v => v.Element).OfType<ScrollView>().First().SetScrolledPosition(0, y));
