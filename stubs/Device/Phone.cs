@@ -137,13 +137,18 @@ public sealed class Phone
 
     public void Enter(string name) => Ui.Invoke(() => ((IEntryController)Find<Entry>(name)).SendCompleted());
 
-    public void Pick(string name, string text) => Ui.Invoke(() =>
+    /// <summary>Picks an item by its text, once the picker lists it.</summary>
+    public void Pick(string name, string text)
     {
-        var picker = Find<Picker>(name);
-        var index = picker.Items.IndexOf(text);
-        if (index < 0) throw new InvalidOperationException($"{name} has no item {text}");
-        picker.SelectedIndex = index;
-    });
+        WaitFor(() => Find<Picker>(name).Items.Contains(text));
+        Ui.Invoke(() =>
+        {
+            var picker = Find<Picker>(name);
+            var index = picker.Items.IndexOf(text);
+            if (index < 0) throw new InvalidOperationException($"{name} has no item {text}");
+            picker.SelectedIndex = index;
+        });
+    }
 
     /// <summary>Selects the numbered item of the page's list, once the list holds it.</summary>
     public void Select(int number)

@@ -15,6 +15,9 @@ public sealed class Backend : IDisposable
 
     public Backend()
     {
+        // Every test's app lives on in this one process, and a phone's timers and awaits run
+        // through the thread pool: a pool that grows one thread at a time delays them by seconds.
+        ThreadPool.SetMinThreads(32, 32);
         _server = ServerApp.Build(new[] { "--urls", "http://127.0.0.1:0" });
         _server.StartAsync().GetAwaiter().GetResult();
         Address = _server.Urls.First() + "/";
@@ -81,7 +84,6 @@ public abstract class AppTest
     protected void Search(string country, string city, string text)
     {
         Phone.Pick("CountryPicker", country);
-        Wait(() => !Phone.Screen().Contains("(اختر المدينة) of 0"));
         Phone.Pick("CityPicker", city);
         Phone.Type("SearchEntry", text);
         Phone.Tap("بحث");

@@ -101,6 +101,7 @@ public class BrowseTests : AppTest
         var (rate, count) = (ad.Rate, ad.Count);
         var model = (AdDetailViewModel)Phone.CurrentPage.BindingContext;
 
+        Wait(() => model.CanRate);
         Phone.Tap("\\uF005 4");
         See("شكراً لك! تم حفظ تقييمك (4/5) بنجاح.");
         Assert.Equal((rate * count + 4) / (count + 1), ad.Rate);

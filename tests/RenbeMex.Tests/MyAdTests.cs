@@ -59,8 +59,7 @@ public class MyAdTests : AppTest
     private void OpenMyAd()
     {
         Phone.Go("//MyAd");
-        Phone.Settle();
-        Wait(() => Phone.CurrentPage is Forms.MyAd);
+        Wait(() => Phone.CurrentPage is Forms.MyAd && !Phone.Screen().Contains("(loading)"));
     }
 
     [Fact]
