@@ -5,7 +5,6 @@ using RenbeMex.Server;
 
 ServerApp.Build(args).Run();
 
-public record LoginBody(string? Username, string? Password);
 public record NewAccountBody(string? DeviceId, string Username, string Firstname, string Lastname, string Email, string Password);
 public record AdEditBody(string Key, string? DeviceId, Ad Ad, string? Firstname, string? Lastname);
 public record RecoveryBody(string Email, string? DeviceId);

@@ -15,8 +15,9 @@ public sealed class Backend : IDisposable
 
     public Backend()
     {
-        // Every test's app lives on in this one process, and a phone's timers and awaits run
-        // through the thread pool: a pool that grows one thread at a time delays them by seconds.
+        // The test host and the test, waiting on the app, hold pool threads, while the app's
+        // timers and awaits need the pool too: a pool sized to two cores then grows one thread at
+        // a time and delays them by seconds.
         ThreadPool.SetMinThreads(32, 32);
         _server = ServerApp.Build(new[] { "--urls", "http://127.0.0.1:0" });
         _server.StartAsync().GetAwaiter().GetResult();

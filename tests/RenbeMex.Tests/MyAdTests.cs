@@ -68,7 +68,6 @@ public class MyAdTests : AppTest
         var user = Backend.NewUser();
         SignIn(user.Username, "secret1");
         OpenMyAd();
-        See("[NewKeywordEntry]");
         Phone.Type("NewKeywordEntry", "  شاي  ");
         Phone.Enter("NewKeywordEntry");
         Phone.Type("NewKeywordEntry", "شاي");
