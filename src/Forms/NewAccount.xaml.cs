@@ -102,9 +102,8 @@ public partial class NewAccount : ContentPage
             return false;
         }
 
-        // The length counts surrounding spaces, because trimming happens only when the data is
-        // sent. For example, " ab " is length 4 and passes.
-        if (UsernameEntry.Text.Length < 3)
+        // The length is that of the trimmed name that is sent, so " ab " fails.
+        if (UsernameEntry.Text.Trim().Length < 3)
         {
             ErrorMessage.Text = "اسم المستخدم يجب أن يكون 3 أحرف على الأقل";
             ErrorMessage.IsVisible = true;
@@ -268,10 +267,10 @@ public partial class NewAccount : ContentPage
     }
     private void ConfirmPasswordEntry_Completed(object sender, EventArgs e)
     {
-        // Pressing return in the confirmation field ticks the terms box and then runs the full
-        // submit path, so consent is set before ValidateInputs checks it.
-        TermsCheckBox.IsChecked = true;
-        CreateAccountButton_Clicked(sender, e);
+        // Pressing return in the confirmation field runs the full submit path, terms check
+        // included, unless a submit is still awaited.
+        if (CreateAccountButton.IsEnabled)
+            CreateAccountButton_Clicked(sender, e);
     }
 
     protected override bool OnBackButtonPressed()

@@ -106,6 +106,9 @@ public class AccountTests : AppTest
         Phone.Tap("TermsCheckBox");
         Phone.Tap("CreateAccountButton");
         See("[ErrorMessage] يجب الموافقة على الشروط والأحكام");
+        // Return in the confirmation field submits too, and leaves the terms to the user.
+        Phone.Enter("ConfirmPasswordEntry");
+        SeeNot("[TermsCheckBox] [x]");
         Assert.DoesNotContain(Backend.Store.Users, u => u.Username == "abc");
     }
 
