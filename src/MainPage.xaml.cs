@@ -48,10 +48,9 @@ namespace RenbeMex
                 if (IsLoaded)
                 {
                     // Runs on the dispatcher because the message can arrive off the UI thread, and
-                    // ProcessDeepLink touches pickers and overlays. The link is also kept in
-                    // _pendingDeepLink, so a link seen while loaded is handled here and again by
-                    // the next OnAppearing; the _isProcessingDeepLink guard only drops a second
-                    // run that overlaps the first.
+                    // ProcessDeepLink touches pickers and overlays. The link is handled here, so
+                    // it is no longer pending for the next OnAppearing.
+                    _pendingDeepLink = null;
                     Dispatcher.DispatchAsync(async () => await ProcessDeepLink(uri));
                 }
             });
@@ -397,6 +396,9 @@ namespace RenbeMex
                 // A city from the previous country must not be sent with the new country's search.
                 _selectedCity = null; // Clear selection when country changes
                 var cities = await _apiService.GetCitiesAsync(await Helper.GetDeviceIdAsync(), selectedCountry.CityId);
+                // An answer for a country that another pick has since replaced is dropped; that
+                // pick fills the list, clears the flag and hides the loader.
+                if (_selectedCountry != selectedCountry) return;
                 if (cities.Count == 0)
                 {
                     await DisplayAlert("تنبيه", "يرجى التأكد من الاتصال بالشبكة", "موافق");

@@ -142,5 +142,13 @@ public class BrowseTests : AppTest
         See("[CountryPicker] سوريا");
         See("[SearchEntry] pizza");
         See("1. بيتزا حلب");
+
+        // The link was handled once: coming back to the page does not run it again.
+        Phone.Type("SearchEntry", "خبز");
+        Phone.Go("//LoginPage");
+        Wait(() => Phone.CurrentPage is LoginPage);
+        Phone.Go("//MainPage");
+        Wait(() => Phone.CurrentPage is MainPage);
+        SeeNot("[SearchEntry] pizza");
     }
 }
