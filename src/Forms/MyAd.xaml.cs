@@ -305,8 +305,6 @@ namespace RenbeMex.Forms
             KeywordsCollection.ItemTemplate = new DataTemplate(new KeywordItemTemplate(this).LoadDataTemplate);
             _apiService = apiService;
             _authService = authService;
-            // Get device ID
-            _deviceId = DeviceInfo.Current.Model;
             // Set binding context to self for simple properties
             BindingContext = this;
         }
@@ -341,6 +339,9 @@ namespace RenbeMex.Forms
                 {
                     throw new Exception("لم يتم العثور على مفتاح المصادقة");
                 }
+
+                // Get device ID
+                _deviceId = await Helpers.Helper.GetDeviceIdAsync();
 
                 // Load countries first
                 await LoadCountries();
@@ -742,8 +743,8 @@ namespace RenbeMex.Forms
 
                     // Call delete account API
                     var apiService = _apiService;
-                    // This path reads the key and device id from Helper rather than the _key and
-                    // _deviceId loaded for this page.
+                    // This path reads the key and device id from Helper again rather than the _key
+                    // and _deviceId loaded for this page.
                     string key = await Helpers.Helper.GetApiKeyAsync();
                     string dId = await Helpers.Helper.GetDeviceIdAsync();
                     // Only the key is checked; an empty device id is still sent.

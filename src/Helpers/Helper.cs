@@ -23,14 +23,12 @@ namespace RenbeMex.Helpers
                 return Uri.EscapeDataString(_cachedDeviceId);
             }
 
-            // The device model is used when available, so devices of the same model share an
-            // identifier.
-            string deviceId = DeviceInfo.Current.Model;
+            // The fingerprint saved on first use is read back, so each installation keeps its own
+            // identifier, also among devices of the same model.
+            string deviceId = await SecureStorage.GetAsync("device_id");
             if (string.IsNullOrEmpty(deviceId))
             {
                 deviceId = GenerateDeviceFingerprint();
-                // Only the generated fingerprint is saved to secure storage; it is never read back
-                // in this class.
                 await SecureStorage.SetAsync("device_id", deviceId);
             }
 
@@ -42,7 +40,7 @@ namespace RenbeMex.Helpers
         {
             string rawData = $"{DeviceInfo.Current.Platform}-{DeviceInfo.Current.Model}-" +
                              $"{DeviceInfo.Current.Idiom}-{DeviceInfo.Current.Manufacturer}-" +
-                             $"{DeviceInfo.Current.Name}";
+                             $"{DeviceInfo.Current.Name}-{Guid.NewGuid()}";
             // Produces 64 lowercase hex characters, since SHA-256 yields 32 bytes at two
             // characters each.
             return ComputeSha256Hash(rawData);
