@@ -18,8 +18,9 @@ public partial class LoginPage : ContentPage
         _authService.AuthenticationStateChanged += OnAuthenticationStateChanged;
 
         UsernameEntry.Completed += (s, e) => PasswordEntry.Focus();
-        // Pressing Enter in the password field goes through the same validation as the button.
-        PasswordEntry.Completed += (s, e) => OnLoginClicked(s, e);
+        // Pressing Enter in the password field goes through the same validation as the button,
+        // and like the button it does nothing while a sign-in is still awaited.
+        PasswordEntry.Completed += (s, e) => { if (LoginButton.IsEnabled) OnLoginClicked(s, e); };
        
     }
 
@@ -61,8 +62,8 @@ public partial class LoginPage : ContentPage
                     MessagingCenter.Send(this, "UserLoggedIn");
                     await Shell.Current.GoToAsync("///MainPage");
                 }
-
-                await Shell.Current.GoToAsync("//MainPage");
+                else
+                    await Shell.Current.GoToAsync("//MainPage");
                 Shell.Current.FlyoutIsPresented = false;
             }
             else
@@ -185,10 +186,10 @@ public partial class LoginPage : ContentPage
 
     private async Task<bool> RecoveryPassword()
     {
-        // When this page was pushed onto a stack, it pops back rather than routing through Shell.
+        // The absolute route opens the recovery page also when this page was pushed onto a stack.
         if (this.Navigation.NavigationStack.Count > 1)
         {
-            this.Navigation.PopAsync();
+            await Shell.Current.GoToAsync("//RecoveryPassword", false);
             return true;
         }
         else
@@ -208,7 +209,7 @@ public partial class LoginPage : ContentPage
     {
         if (this.Navigation.NavigationStack.Count > 1)
         {
-            this.Navigation.PopAsync();
+            await Shell.Current.GoToAsync("//NewAccount", false);
             return true;
         }
         else
