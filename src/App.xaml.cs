@@ -86,8 +86,8 @@ namespace RenbeMex
 
             // Check if this is a recovery URL with k= parameter
             var recoveryKey = ExtractRecoveryKey(fullUrl);
-            // A recovery key takes priority over host matching, so any link containing k= opens
-            // SetNewPassword.
+            // A recovery key takes priority over host matching, so any link with a k= parameter
+            // opens SetNewPassword.
             if (!string.IsNullOrEmpty(recoveryKey))
             {
                 System.Console.WriteLine("✅ Recovery key received");
@@ -114,12 +114,12 @@ namespace RenbeMex
         // Simple extraction method
         private string ExtractRecoveryKey(string url)
         {
-            // Look for k= in the URL
-            if (url.Contains("k="))
+            // Look for the query parameter k= in the URL, not for k= inside another name or the path
+            var keyIndex = url.IndexOf("?k=");
+            if (keyIndex == -1) keyIndex = url.IndexOf("&k=");
+            if (keyIndex != -1)
             {
-                // Matches the first "k=" anywhere in the URL, including inside another parameter
-                // name or the path.
-                var startIndex = url.IndexOf("k=") + 2;
+                var startIndex = keyIndex + 3;
                 var endIndex = url.IndexOf('&', startIndex);
                 // No following '&' means the key runs to the end of the URL.
                 if (endIndex == -1) endIndex = url.Length;

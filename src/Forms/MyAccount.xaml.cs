@@ -186,8 +186,9 @@ namespace RenbeMex.Forms
 
         private void ConfirmPasswordEntry_Completed(object sender, EventArgs e)
         {
-            // Trigger the change password button click
-            ChangePasswordButton_Clicked(sender, e);
+            // Trigger the change password button click, unless a change is still awaited
+            if (ChangePasswordButton.IsEnabled)
+                ChangePasswordButton_Clicked(sender, e);
         }
 
         private async Task ReturnToMainPage()

@@ -133,13 +133,15 @@ public partial class RecoveryPassword : ContentPage
 
     private void EmailEntry_Completed(object sender, EventArgs e)
     {
-        // Trigger send recovery on Enter key
-        SendRecoveryButton_Clicked(sender, e);
+        // Trigger send recovery on Enter key, unless a request is still awaited
+        if (SendRecoveryButton.IsEnabled)
+            SendRecoveryButton_Clicked(sender, e);
     }
 
     protected override bool OnBackButtonPressed()
     {
-        Navigation.PopAsync();
+        // Pops when pushed, else goes to the login route; either way the back press is handled.
+        _ = ReturnToLoginPage();
         return true;
     }
 

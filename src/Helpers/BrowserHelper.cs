@@ -18,7 +18,7 @@ public static class BrowserHelper
             }
 
             // Add https:// if no protocol is specified
-            if (!url.StartsWith("http://") && !url.StartsWith("https://"))
+            if (!Uri.TryCreate(url, UriKind.Absolute, out _))
             {
                 url = "https://" + url;
             }
@@ -44,7 +44,7 @@ public static class BrowserHelper
             }
 
             // Add https:// if no protocol is specified
-            if (!url.StartsWith("http://") && !url.StartsWith("https://"))
+            if (!Uri.TryCreate(url, UriKind.Absolute, out _))
             {
                 url = "https://" + url;
             }
