@@ -64,7 +64,6 @@ namespace RenbeMex.Controls
 
         private static void OnUrlChanged(BindableObject bindable, object oldValue, object newValue)
         {
-            var control = (HyperlinkLabel)bindable;
         }
     }
 }

@@ -218,14 +218,10 @@ namespace RenbeMex.Forms
             if (_userRating >= starNumber)
                 return Colors.Gold;
 
-            // Convert int to decimal
-            decimal currentRating = (decimal)starNumber;
-
-            // Both sides are decimal
-            if (CurrentAd.Rate >= currentRating)
+            if (CurrentAd.Rate >= starNumber)
                 return Colors.Gold;
 
-            if (CurrentAd.Rate >= (currentRating - 0.5m))
+            if (CurrentAd.Rate >= (starNumber - 0.5m))
                 return Color.FromArgb("#FFD700");  // Gold
 
             return Colors.Gray;

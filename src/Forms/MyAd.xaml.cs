@@ -742,11 +742,10 @@ namespace RenbeMex.Forms
 
 
                     // Call delete account API
-                    var apiService = _apiService;
                     // This path reads the key and device id from Helper again rather than the _key
                     // and _deviceId loaded for this page.
                     string key = await Helpers.Helper.GetApiKeyAsync();
-                    string dId = await Helpers.Helper.GetDeviceIdAsync();
+                    string deviceId = await Helpers.Helper.GetDeviceIdAsync();
                     // Only the key is checked; an empty device id is still sent.
                     if (string.IsNullOrEmpty(key))
                     {
@@ -754,7 +753,7 @@ namespace RenbeMex.Forms
                         return;
                     }
 
-                    var response = await apiService.DeleteAccountByKeyAsync( key,dId);
+                    var response = await _apiService.DeleteAccountByKeyAsync( key,deviceId);
 
                     // Accept "done" as success response
                     if (response == "done")
