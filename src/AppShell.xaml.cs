@@ -104,7 +104,7 @@ namespace RenbeMex
 
             MyAccountItem.IsVisible = isLoggedIn;
             LogoutItem.IsVisible = isLoggedIn;
-            MyAd.IsVisible = isLoggedIn;
+            MyAdItem.IsVisible = isLoggedIn;
 
 
 

@@ -20,8 +20,8 @@ namespace RenbeMex
         public ObservableCollection<Ad> Ads { get; set; } = new();
 
         // إضافة متغيرات لرابط الإعلان ورابط الهدف
-        private string COMMERCIAL_IMAGE_URL = "";
-        private string COMMERCIAL_TARGET_URL = "";
+        private string _commercialImageUrl = "";
+        private string _commercialTargetUrl = "";
 
         public MainPage(IApiService apiService)
         {
@@ -60,7 +60,7 @@ namespace RenbeMex
         {
             base.OnAppearing();
 
-            Console.WriteLine("OnAppearing - Loading commercial from: " + COMMERCIAL_IMAGE_URL);
+            Console.WriteLine("OnAppearing - Loading commercial from: " + _commercialImageUrl);
 
             // احصل على محتوى API
             try
@@ -73,9 +73,9 @@ namespace RenbeMex
                     var parts = apiComm.Split(';');
                     if (parts.Length >= 2)
                     {
-                        COMMERCIAL_IMAGE_URL = parts[0];
-                        COMMERCIAL_TARGET_URL = parts[1];
-                        Console.WriteLine($"Updated from API - Image: {COMMERCIAL_IMAGE_URL}, Target: {COMMERCIAL_TARGET_URL}");
+                        _commercialImageUrl = parts[0];
+                        _commercialTargetUrl = parts[1];
+                        Console.WriteLine($"Updated from API - Image: {_commercialImageUrl}, Target: {_commercialTargetUrl}");
                     }
                 }
             }
@@ -85,7 +85,7 @@ namespace RenbeMex
             }
 
             // الآن حمّل الإعلان
-            await CommercialOverlay.CheckAndDisplayCommercial(COMMERCIAL_IMAGE_URL, COMMERCIAL_TARGET_URL);
+            await CommercialOverlay.CheckAndDisplayCommercial(_commercialImageUrl, _commercialTargetUrl);
 
             // If there's a pending deep link, process it now
             if (_pendingDeepLink != null)
@@ -469,7 +469,7 @@ namespace RenbeMex
 
         #region Social Media Links
 
-        private async void OpenFacebookCommand(object sender, EventArgs e)
+        private async void FacebookButton_Clicked(object sender, EventArgs e)
         {
             try
             {
@@ -481,7 +481,7 @@ namespace RenbeMex
             }
         }
 
-        private async void OpenYoutubeCommand(object sender, EventArgs e)
+        private async void YoutubeButton_Clicked(object sender, EventArgs e)
         {
             try
             {

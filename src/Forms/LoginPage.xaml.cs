@@ -108,12 +108,12 @@ public partial class LoginPage : ContentPage
 
     private async void OnForgotPasswordClicked(object sender, EventArgs e)
     {
-        await this.RecoveryPassword();
+        await OpenRecoveryPassword();
     }
 
     private async void OnRegisterClicked(object sender, EventArgs e)
     {
-        await RecoveryNewAccount();
+        await OpenNewAccount();
     }
 
     private void ShowError(string message)
@@ -184,7 +184,7 @@ public partial class LoginPage : ContentPage
         return true;
     }
 
-    private async Task<bool> RecoveryPassword()
+    private async Task<bool> OpenRecoveryPassword()
     {
         // The absolute route opens the recovery page also when this page was pushed onto a stack.
         if (this.Navigation.NavigationStack.Count > 1)
@@ -205,7 +205,7 @@ public partial class LoginPage : ContentPage
         }
 
     }
-    private async Task<bool> RecoveryNewAccount()
+    private async Task<bool> OpenNewAccount()
     {
         if (this.Navigation.NavigationStack.Count > 1)
         {

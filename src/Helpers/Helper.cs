@@ -85,7 +85,7 @@ namespace RenbeMex.Helpers
         public static async Task SendEmail(List<string> Emails, string MainEmail,
                                           string Password, string DispalyText,
                                           string Subject, string Message, bool HTML,
-                                          string SmtpClient, int Port)
+                                          string SmtpServer, int Port)
         {
             try
             {
@@ -108,7 +108,7 @@ namespace RenbeMex.Helpers
                 {
                     // The true argument requests TLS from connect time, so the port must expect an
                     // encrypted connection at once.
-                    client.Connect(SmtpClient, Port, true);
+                    client.Connect(SmtpServer, Port, true);
                     client.Authenticate(MainEmail, Password);
                     await client.SendAsync(message);
                     client.Disconnect(true);
