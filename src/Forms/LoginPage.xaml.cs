@@ -187,42 +187,26 @@ public partial class LoginPage : ContentPage
     private async Task<bool> OpenRecoveryPassword()
     {
         // The absolute route opens the recovery page also when this page was pushed onto a stack.
-        if (this.Navigation.NavigationStack.Count > 1)
+        MainThread.BeginInvokeOnMainThread(async () =>
         {
-            await Shell.Current.GoToAsync("//RecoveryPassword", false);
-            return true;
-        }
-        else
-        {
-            MainThread.BeginInvokeOnMainThread(async () =>
+            if (Shell.Current != null)
             {
-                if (Shell.Current != null)
-                {
-                    await Shell.Current.GoToAsync("//RecoveryPassword", false);
-                }
-            });
-            return true;
-        }
+                await Shell.Current.GoToAsync("//RecoveryPassword", false);
+            }
+        });
+        return true;
 
     }
     private async Task<bool> OpenNewAccount()
     {
-        if (this.Navigation.NavigationStack.Count > 1)
+        MainThread.BeginInvokeOnMainThread(async () =>
         {
-            await Shell.Current.GoToAsync("//NewAccount", false);
-            return true;
-        }
-        else
-        {
-            MainThread.BeginInvokeOnMainThread(async () =>
+            if (Shell.Current != null)
             {
-                if (Shell.Current != null)
-                {
-                    await Shell.Current.GoToAsync("//NewAccount", false);
-                }
-            });
-            return true;
-        }
+                await Shell.Current.GoToAsync("//NewAccount", false);
+            }
+        });
+        return true;
 
     }
 }
